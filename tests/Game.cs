@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MapSelector;
 using UnityEngine;
 using Xunit;
@@ -14,7 +15,7 @@ namespace MapSelector.Tests
     public static class Game
     {
         public static readonly string Folder;
-        public static readonly string StartLog;
+        public static readonly string StartLog, CursorLog;
 
         static Game()
         {
@@ -22,6 +23,8 @@ namespace MapSelector.Tests
             Directory.CreateDirectory(Folder);
             Directory.SetCurrentDirectory(Folder);
             StartLog = Capture(HostGame.Start);
+            // The first opening copies the game's menu cursor.
+            CursorLog = Do("key F4", "key F4");
         }
 
         static string Capture(Action a)
@@ -40,7 +43,7 @@ namespace MapSelector.Tests
         /// <summary>The selector closed and settled, no room, the main menu, default settings.</summary>
         public static void Reset(string selected = "")
         {
-            Do("frames 12", "room leave", "level mainmenu", "mouse 5 5", "frames 12");
+            Do("key Escape", "frames 12", "room leave", "level mainmenu", "mouse 5 5", "frames 12");
             Plugin.SelectedMap.Value = selected;
             Plugin.Mode.Value = ApplyMode.EveryLevel;
             Plugin.ShowSelectorOnStart.Value = true;
@@ -53,5 +56,29 @@ namespace MapSelector.Tests
 
         /// <summary>The screen line of a text, or null when it is not shown.</summary>
         public static string Text(string text) => Screen().FirstOrDefault(l => l.Contains("text \"" + text + "\""));
+
+        /// <summary>The map name in the selector's footer.</summary>
+        public static string Footer() => Regex.Match(Screen().Single(l => l.Contains(" SDF 46 [")), "text \"([^\"<]*)").Groups[1].Value.Trim();
+
+        /// <summary>The screen rectangle of a screen line: x0, y0, x1, y1.</summary>
+        public static float[] At(string line) => Regex.Match(line, @"\[(-?\d+),(-?\d+) (-?\d+),(-?\d+)\]").Groups.Cast<Group>().Skip(1).Select(g => float.Parse(g.Value)).ToArray();
+
+        /// <summary>Runs commands on a second selector made now, as a fresh start of the plug-in's UI would be.</summary>
+        public static string WithNewSelector(Action<MapSelectorUI> setup, params string[] commands)
+        {
+            var original = MapSelectorUI.Instance;
+            var go = new GameObject("Second Selector");
+            try
+            {
+                return Capture(() => setup(go.AddComponent<MapSelectorUI>())) + Do(commands);
+            }
+            finally
+            {
+                Do("key Escape", "frames 12");
+                UnityEngine.Object.Destroy(go);
+                MapSelectorUI.Instance = original;
+                Do("frames 1");
+            }
+        }
     }
 }

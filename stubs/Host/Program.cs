@@ -329,7 +329,9 @@ public static class HostGame
                 : g is RawImage raw && raw.texture != null ? "image texture " + raw.texture.name
                 : !(g is Image || g is RawImage || g is TextMeshProUGUI) ? "mesh " + g.vertexCount + " vertices, scale " + t.localToWorldMatrix.GetColumn(0).x.ToString("0.##", CultureInfo.InvariantCulture)
                 : null;
-            if (shown && what != null) Console.WriteLine($"[screen] {what} {at} {g.color}  ({t.name})");
+            Color color = g.color;
+            color.a *= alpha;
+            if (shown && what != null) Console.WriteLine($"[screen] {what} {at} {color}  ({t.name})");
         }
         for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), alpha, clip);
     }

@@ -66,6 +66,7 @@ namespace MapSelector.Tests
         /// <summary>Runs commands on a second selector made now, as a fresh start of the plug-in's UI would be.</summary>
         public static string WithNewSelector(Action<MapSelectorUI> setup, params string[] commands)
         {
+            Reset();
             var original = MapSelectorUI.Instance;
             var go = new GameObject("Second Selector");
             try

@@ -46,7 +46,7 @@ namespace MapSelector.Tests
         public void KeyboardAndGamepadMoveAndConfirm()
         {
             Reset();
-            Do("key F4", "key RightArrow");
+            Assert.Contains("sound: hover", Do("key F4", "key RightArrow"));
             Assert.Equal("Old Manor", Footer());
             Do("key S");
             Assert.Equal("Museum", Footer());
@@ -58,9 +58,13 @@ namespace MapSelector.Tests
             Assert.Equal("Rusty Harbor", Footer());
             Do("frames 10", "pad stick 0 0");
             Assert.Equal("Lab", Footer());
-            Assert.Contains("Selected map: Level - Lab", Do("pad south"));
+            var confirm = Do("pad south");
+            Assert.Contains("sound: confirm", confirm);
+            Assert.Contains("Selected map: Level - Lab", confirm);
             Do("frames 12", "key F4", "key LeftArrow");
-            Assert.DoesNotContain("Selected map", Do("pad east"));
+            var back = Do("pad east");
+            Assert.Contains("sound: deny", back);
+            Assert.DoesNotContain("Selected map", back);
             Assert.False(Open());
             Assert.Equal("Level - Lab", Plugin.SelectedMap.Value);
         }

@@ -20,13 +20,14 @@ namespace MapSelector.Tests
             Assert.Contains("[room] MapSelector.Map = " + System.Environment.NewLine, Do("frames 4"));
 
             // An equal value stays as it is; a value that is not a string is replaced.
-            string same = new string(new char[0]);
+            Plugin.SelectedMap.Value = "Level - Lab";
+            string same = new string("Level - Lab".ToCharArray());
             PhotonNetwork.CurrentRoom.CustomProperties[Key] = same;
             Do("frames 61");
             Assert.Same(same, PhotonNetwork.CurrentRoom.CustomProperties[Key]);
             PhotonNetwork.CurrentRoom.CustomProperties[Key] = 5;
             Do("frames 61");
-            Assert.Equal("", PhotonNetwork.CurrentRoom.CustomProperties[Key]);
+            Assert.Equal("Level - Lab", PhotonNetwork.CurrentRoom.CustomProperties[Key]);
         }
 
         [Fact]

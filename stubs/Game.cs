@@ -101,7 +101,7 @@ public class MenuPage : MonoBehaviour { }
 
 public class MenuPageLobby : MenuPage
 {
-    private bool joiningPlayer;
+    private bool joiningPlayer = false;   // set by the game while a player joins
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonStart() => RunManager.instance.StartRun("Multiplayer" + (joiningPlayer ? " (a player joining)" : ""));

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum CursorLockMode { None, Locked, Confined }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextureFormat { RGBA32 = 4 }

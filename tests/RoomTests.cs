@@ -1,6 +1,5 @@
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using UnityEngine;
 using Xunit;
 using static MapSelector.Tests.Game;
 
@@ -14,8 +13,12 @@ namespace MapSelector.Tests
         public void HostPublishesItsChoiceAtMostOnceASecond()
         {
             Reset("Level - Manor");
-            for (string seen = Do("room host"); !seen.Contains("[room] MapSelector.Map = Level - Manor"); seen = Do("frames 1"))
-                Assert.True(Time.frameCount < 10000 && PhotonNetwork.CurrentRoom.CustomProperties.Count == 0);
+            string seen = Do("room host");
+            for (int n = 0; !seen.Contains("[room] MapSelector.Map = Level - Manor"); n++)
+            {
+                Assert.True(n < 61, "published within a second");
+                seen = Do("frames 1");
+            }
             Plugin.SelectedMap.Value = "";
             Assert.DoesNotContain("[room]", Do("frames 58"));
             Assert.Contains("[room] MapSelector.Map = " + System.Environment.NewLine, Do("frames 4"));

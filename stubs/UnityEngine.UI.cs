@@ -16,12 +16,12 @@ namespace UnityEngine.UI
 
     public class VertexHelper
     {
+        // Only the vertex count is read; nothing is drawn.
         readonly List<UIVertex> verts = new List<UIVertex>();
-        readonly List<int> indices = new List<int>();
         public int currentVertCount => verts.Count;
-        public void Clear() { verts.Clear(); indices.Clear(); }
+        public void Clear() => verts.Clear();
         public void AddVert(UIVertex v) => verts.Add(v);
-        public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
+        public void AddTriangle(int a, int b, int c) { }
     }
 
     public abstract class Graphic : MonoBehaviour

@@ -96,7 +96,7 @@ namespace UnityEngine
             components[0] = rt;
         }
 
-        public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
         internal IEnumerable<Component> Live => components.Where(c => !c.destroyed);
     }
 
@@ -430,19 +430,17 @@ namespace UnityEngine
         public int height { get; protected set; }
     }
 
+    /// <summary>Nothing is drawn, so pixels that are set are not kept.</summary>
     public sealed class Texture2D : Texture
     {
-        readonly Color[] pixels;
         public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = false)
         {
             this.width = width;
             this.height = height;
-            pixels = new Color[width * height];
         }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
     }
 

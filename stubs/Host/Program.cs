@@ -53,13 +53,7 @@ public static class HostGame
 
     static Level NewLevel(string name) => new Level { name = name };
 
-    static Sprite Art(string name, Color c)
-    {
-        var tex = new Texture2D(32, 18) { name = name };
-        for (int y = 0; y < 18; y++) for (int x = 0; x < 32; x++) tex.SetPixel(x, y, c);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, 32, 18), new Vector2(0.5f, 0.5f));
-    }
+    static Sprite Art(string name) => Sprite.Create(new Texture2D(32, 18) { name = name }, new Rect(0, 0, 32, 18), new Vector2(0.5f, 0.5f));
 
     static T Child<T>(string name, Transform parent) where T : Component
     {
@@ -88,14 +82,14 @@ public static class HostGame
 
         var manor = NewLevel("Level - Manor");
         manor.NarrativeName = "Old Manor";
-        manor.LoadingGraphic01 = new PrefabRef<Sprite>(() => Art("Manor 01", new Color(0.3f, 0.2f, 0.1f)));
-        manor.LoadingGraphic02 = new PrefabRef<Sprite>(() => Art("Manor 02", new Color(0.1f, 0.1f, 0.3f)));
-        manor.LoadingGraphic03 = new PrefabRef<Sprite>(() => Art("Manor 03", new Color(0.8f, 0.7f, 0.2f)));
+        manor.LoadingGraphic01 = new PrefabRef<Sprite>(() => Art("Manor 01"));
+        manor.LoadingGraphic02 = new PrefabRef<Sprite>(() => Art("Manor 02"));
+        manor.LoadingGraphic03 = new PrefabRef<Sprite>(() => Art("Manor 03"));
         var harbor = NewLevel("Level - Harbor");
         harbor.NarrativeName = "Harbor";
         harbor.NarrativeNameLocalized = new LocalizedString();
         harbor.NarrativeNameLocalized.Table["en"] = "Rusty Harbor";
-        harbor.LoadingGraphic01 = new PrefabRef<Sprite>(() => Art("Harbor 01", new Color(0.2f, 0.4f, 0.5f)));
+        harbor.LoadingGraphic01 = new PrefabRef<Sprite>(() => Art("Harbor 01"));
         harbor.LoadingGraphic02 = new PrefabRef<Sprite>(() => throw new FileNotFoundException("asset bundle 'harbor_loading_02' is missing"));
         var manorCopy = NewLevel("Level - Manor");
         manorCopy.NarrativeName = "Manor Copy";
@@ -322,7 +316,8 @@ public static class HostGame
         if (g != null && g.enabled && g.color.a * alpha > 0.001f)
         {
             Rect r = ScreenRect(rt);
-            bool shown = r.width * r.height == 0 ? clip.Contains(r.min) : Clip(r, clip).width * Clip(r, clip).height > 0;
+            Rect visible = Clip(r, clip);
+            bool shown = r.width * r.height == 0 ? clip.Contains(r.min) : visible.width * visible.height > 0;
             string at = string.Format(CultureInfo.InvariantCulture, "[{0:0},{1:0} {2:0},{3:0}]", r.xMin, r.yMin, r.xMax, r.yMax);
             string what = g is TextMeshProUGUI text && text.text.Length > 0 ? $"text \"{text.text}\" {text.font?.name} {text.fontSize:0.#}"
                 : g is Image img && img.sprite != null ? "image sprite " + img.sprite.name

@@ -92,9 +92,7 @@ namespace MapSelector
                 if (ui == null)
                     return true;
 
-                string file = saveFileName;
-                var backups = saveFileBackups;
-                ui.OpenForStart("Single Player", () => RunBypassed(() => SemiFunc.MenuActionSingleplayerGame(file, backups)));
+                ui.OpenForStart("Single Player", () => RunBypassed(() => SemiFunc.MenuActionSingleplayerGame(saveFileName, saveFileBackups)));
                 return false;
             }
             catch (Exception e)
@@ -122,15 +120,14 @@ namespace MapSelector
                 if (ui == null)
                     return true;
 
-                var page = __instance;
                 ui.OpenForStart("Multiplayer - Host", () =>
                 {
-                    if (page == null)
+                    if (__instance == null)
                     {
                         MapSelectorUI.Toast("The lobby closed - start was cancelled.");
                         return;
                     }
-                    RunBypassed(() => page.ButtonStart());
+                    RunBypassed(() => __instance.ButtonStart());
                 });
                 return false;
             }

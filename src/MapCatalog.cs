@@ -19,8 +19,8 @@ namespace MapSelector
         {
             var maps = new List<MapEntry>();
             // The Random entry is always first and always present, even when no levels are
-            // available. Its empty Id equals RandomId.
-            maps.Add(new MapEntry { Id = "", DisplayName = "Random" });
+            // available.
+            maps.Add(new MapEntry { Id = RandomId, DisplayName = "Random" });
 
             var rm = RunManager.instance;
             if (rm == null || rm.levels == null)

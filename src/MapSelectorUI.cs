@@ -339,8 +339,7 @@ namespace MapSelector
             }
 
             // Maximised/minimised/restored: recompute the board (and its scroll extent).
-            Rect rootRect = this.rootRect.rect;
-            Vector2 size = rootRect.size;
+            Vector2 size = rootRect.rect.size;
             if (size != lastLayoutSize)
             {
                 Layout();
@@ -471,7 +470,7 @@ namespace MapSelector
             {
                 // Each notch scrolls a fixed 90 units (SidePad) whatever the wheel delta; wheel up
                 // is positive and scrolls toward the top.
-                scroll = Mathf.Clamp(scroll - Mathf.Sign(wheel) * (SidePad), 0f, scrollMax);
+                scroll = Mathf.Clamp(scroll - Mathf.Sign(wheel) * SidePad, 0f, scrollMax);
             }
 
             int found = -1;
@@ -595,7 +594,7 @@ namespace MapSelector
                 sub = roleLabel + "  |  Choose the map for this run";
             subtitleText.text = sub;
 
-            string state = (int)Plugin.Mode.Value == 0
+            string state = Plugin.Mode.Value == ApplyMode.EveryLevel
                 ? "Applies to every level of the run"
                 : "Applies to the first level of the run - later levels are random";
             if (!canEdit)
@@ -660,7 +659,7 @@ namespace MapSelector
                 Plugin.Log.LogError("Building map list failed: " + e);
                 entries = new List<MapEntry>();
                 MapEntry random = new MapEntry();
-                random.Id = "";
+                random.Id = MapCatalog.RandomId;
                 random.DisplayName = "Random";
                 entries.Add(random);
             }
@@ -1089,7 +1088,7 @@ namespace MapSelector
             footerName.fontSizeMin = 26f;
             footerName.fontSizeMax = 46f;
 
-            confirmButton = NewButton("Confirm", footer, new Vector2(-90f, -30f), new Vector2(300f, 76f));
+            confirmButton = NewButton("Confirm", footer, new Vector2(-SidePad, -30f), new Vector2(300f, 76f));
             // 414 from the right: 90 padding, the 300-wide confirm button and a 24 gap.
             backButton = NewButton("Back", footer, new Vector2(-414f, -30f), new Vector2(220f, 76f));
 

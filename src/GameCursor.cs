@@ -428,9 +428,9 @@ namespace MapSelector
                 new Vector2(1f, 1f), new Vector2(1f, 40f), new Vector2(11f, 31f), new Vector2(18f, 46f),
                 new Vector2(24f, 43f), new Vector2(17f, 29f), new Vector2(29f, 29f)
             };
-            var fill = new Color(1f, 1f, 1f, 1f);
+            var fill = Color.white;
             var outline = new Color(0.05f, 0.05f, 0.06f, 1f);
-            var clear = new Color(0f, 0f, 0f, 0f);
+            var clear = Color.clear;
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)

@@ -64,8 +64,7 @@ namespace BepInEx.Configuration
             return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
         }
 
-        public override string Describe() => "# Acceptable value range: From " + Text(MinValue) + " to " + Text(MaxValue);
-        static string Text(object v) => Convert.ToString(v, CultureInfo.InvariantCulture);
+        public override string Describe() => "# Acceptable value range: From " + ConfigEntryBase.Write(MinValue) + " to " + ConfigEntryBase.Write(MaxValue);
     }
 
     public class ConfigDescription

@@ -272,12 +272,12 @@ public static class HostGame
 
     static void Room(string what)
     {
+        if (what != "host" && what != "client" && what != "leave") { Console.WriteLine("[host] room takes host, client or leave"); return; }
         PhotonNetwork.OfflineMode = false;
         PhotonNetwork.CurrentRoom = what == "leave" ? null : new Room("room 1");
         PhotonNetwork.IsMasterClient = what == "host";
         // Leaving the room closes the lobby page; the game leaves the lobby level afterwards.
         if (what == "leave" && lobbyPage != null) UnityEngine.Object.Destroy(lobbyPage.gameObject);
-        if (what != "host" && what != "client" && what != "leave") Console.WriteLine("[host] room takes host, client or leave");
     }
 
     // ------------------------------------------------------------------ the screen
